@@ -154,8 +154,8 @@ namespace Keysight.BenchVue.Common.Locator
 
         /// <summary>
         /// Call once at application start, before any type from a catalogued library is touched. On
-        /// any failure it shows the message, shuts the application down and still logs
-        /// "Successfully attached."
+        /// any failure it shows the message and shuts the application down; "Successfully attached."
+        /// is logged only after the resolver is attached.
         /// </summary>
         public void OnStartup()
         {
@@ -178,9 +178,7 @@ namespace Keysight.BenchVue.Common.Locator
                 Log("BenchVueDirectory: " + BenchVueDirectory);
                 Log("BenchVueDirectoryFullPath: " + BenchVueDirectoryFullPath);
 
-                // Checks BenchVueDirectory, not the resolved full path. An environment-variable
-                // success with an empty BenchVueDirectory would still throw.
-                if (string.IsNullOrEmpty(BenchVueDirectory))
+                if (string.IsNullOrEmpty(BenchVueDirectoryFullPath))
                     throw new Exception("[BenchVueLocator] Unable to determine BenchVueDirectory");
                 
                 if (RequiresBenchVueRunning)
@@ -193,6 +191,7 @@ namespace Keysight.BenchVue.Common.Locator
                 
                 // Attached last, so no resolve request is served against a half-built catalogue.
                 AttachAssemblyResolver();
+                Log("Successfully attached.");
             }
             catch (Exception e)
             {
@@ -201,7 +200,6 @@ namespace Keysight.BenchVue.Common.Locator
                 // Shutdown is queued on the dispatcher; it does not stop execution here.
                 Application.Current.Shutdown();
             }
-            Log("Successfully attached.");
         }
         /// <summary>
         /// Reads JSON next to this library's own file, not the entry exe. Every value is expected
@@ -427,14 +425,16 @@ namespace Keysight.BenchVue.Common.Locator
         #region Install directory
         /// <summary>
         /// Loop tries resolve types in sequence: each failure calls FallbackOnAssemblyResolve, and
-        /// the loop repeats only while fallback is allowed. If the fallback type is unchanged, for
-        /// example at the end of the order, the same step repeats. A user who cancels the prompt is
-        /// asked again.
+        /// the loop repeats only while fallback is allowed and the pass moved the type. A pass that
+        /// leaves the type where it began, such as one whose step is last in the order and fails or
+        /// whose prompt is cancelled, ends the loop with no folder found.
         /// </summary>
         protected void DetermineBenchVueInstallDir()
         {
+            AssemblyResolveType passStart;
             do
             {
+                passStart = AssemblyResolveType;
                 if (!IsResolveTypeValid)
                     return;
                 // Check to ensure we have a valid installed directory
@@ -506,12 +506,11 @@ namespace Keysight.BenchVue.Common.Locator
                         if (result == MessageBoxResult.OK)
                         {
                             var folderBrowserDialog = new FolderBrowserDialog();
-                            // File.Exists is true only for files, and a folder browser returns a
-                            // folder, so this branch is reached only when SelectedPath names a
-                            // file. The install folder is then taken as that file's parent.
+                            // The prompt asks for the install's Common folder, so the install
+                            // folder is the parent of the picked folder.
                             if (folderBrowserDialog.ShowDialog() == DialogResult.OK &&
                                 !string.IsNullOrEmpty(folderBrowserDialog.SelectedPath) &&
-                                File.Exists(folderBrowserDialog.SelectedPath))
+                                Directory.Exists(folderBrowserDialog.SelectedPath))
                             {
                                 BenchVueDirectoryFullPath = Path.GetDirectoryName(folderBrowserDialog.SelectedPath);
                                 break;
@@ -524,7 +523,7 @@ namespace Keysight.BenchVue.Common.Locator
                         IsResolveTypeValid = false;
                     }
                 }
-            } while (AllowFallbackResolveType);
+            } while (AllowFallbackResolveType && AssemblyResolveType != passStart);
         }
         /// <summary>
         /// Reads the default of the designer dependency property; it is true only under a design
@@ -796,7 +795,7 @@ namespace Keysight.BenchVue.Common.Locator
                     // Advances to the next separator. When none remains, i becomes Length, so the
                     // last prefix is the full path and the loop ends.
                     i = path.IndexOf(Path.DirectorySeparatorChar, i);
-                    if (i <= 0)
+                    if (i < 0)
                         i = path.Length;
                     candidateVersion = path.Substring(0, i);
                     var lastPathVars = candidateVersion.Split(Path.DirectorySeparatorChar);
