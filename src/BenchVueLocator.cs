@@ -535,13 +535,13 @@ namespace Keysight.BenchVue.Common.Locator
         }
 
         /// <summary>
-        /// The message is always passed through string.Format, so literal braces in it throw unless
-        /// escaped. Lines are written only when IsLogEnabled.
+        /// The message is passed through string.Format only when args are given, so braces in a
+        /// path or exception text are written as they are. Lines are written only when IsLogEnabled.
         /// </summary>
         protected void Log(string message, params object[] args)
         {
             string dateTimeString = string.Format("{0} {1} {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(),
-                string.Format(message, args));
+                args.Length == 0 ? message : string.Format(message, args));
 
 
             if (IsLogEnabled)

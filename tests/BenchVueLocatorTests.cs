@@ -157,15 +157,15 @@ namespace Keysight.BenchVue.Common.Locator.Tests
         {
             LightLog.Filename = Path.Combine(root, "log.txt");
             var locator = new TestLocator();
-            locator.Write("hidden");
+            locator.Write("hidden {T}");
             Assert.False(File.Exists(LightLog.Filename));
             locator.IsLogEnabled = true;
             locator.Write("first");
-            locator.Write("second");
+            locator.Write("List{T}");
             var lines = File.ReadAllLines(LightLog.Filename);
             Assert.Equal(2, lines.Length);
             Assert.EndsWith("first", lines[0]);
-            Assert.EndsWith("second", lines[1]);
+            Assert.EndsWith("List{T}", lines[1]);
         }
 
         [Fact]
