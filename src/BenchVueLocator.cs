@@ -236,7 +236,7 @@ namespace Keysight.BenchVue.Common.Locator
                             var version = (string)header["Version"];
                             // Only throws on a malformed version string, which skips the rest of
                             // the file through the catch.
-                            var v = new Version(version);
+                            new Version(version);
                         }
                     }
                     if (valid)
@@ -281,10 +281,7 @@ namespace Keysight.BenchVue.Common.Locator
                             var o = (object[])configFile["AssemblyResolveFallbackOrder"];
                             var lst = new List<AssemblyResolveType>();
                             foreach (var i in o)
-                            {
-                                var taur = (AssemblyResolveType)Enum.Parse(typeof(AssemblyResolveType), (string)i);
-                                lst.Add(taur);
-                            }
+                                lst.Add((AssemblyResolveType)Enum.Parse(typeof(AssemblyResolveType), (string)i));
                             AssemblyResolveFallbackOrder = lst.ToArray();
                         }
 
@@ -292,12 +289,8 @@ namespace Keysight.BenchVue.Common.Locator
                         {
                             var o = (object[])configFile["LocalAssemblyDirectories"];
                             ClearLocalAssemblyDirectories();
-                            var lst = new List<string>();
                             foreach (var i in o)
-                            {
-                                var s = (string)i;
-                                AddLocalAssemblyDirectory(s);
-                            }
+                                AddLocalAssemblyDirectory((string)i);
                         }
                     }
                 }
@@ -340,7 +333,6 @@ namespace Keysight.BenchVue.Common.Locator
             IsInitialized = false;
 
             var localDirs = new List<string>();
-            var localDirsFulPath = new List<string>();
             foreach (var entry in LocalAssemblyDirectories)
             {
                 // Local folders are taken relative to the entry exe folder, and missing ones are
