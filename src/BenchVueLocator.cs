@@ -532,12 +532,12 @@ namespace Keysight.BenchVue.Common.Locator
         /// </summary>
         protected void Log(string message, params object[] args)
         {
-            string dateTimeString = string.Format("{0} {1} {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(),
+            string logLine = string.Format("{0} {1} {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(),
                 args.Length == 0 ? message : string.Format(message, args));
 
 
             if (IsLogEnabled)
-                LightLog.Log(dateTimeString);
+                LightLog.Log(logLine);
         }
 
         #endregion
@@ -781,7 +781,7 @@ namespace Keysight.BenchVue.Common.Locator
             if(path.ToLowerInvariant().Contains(commonDir))
             {
                 var foundMatch = false;
-                var candidateVersion = "";
+                var candidatePath = "";
                 for (var i = 0; i < path.Length; i++)
                 {
                     // Advances to the next separator. When none remains, i becomes Length, so the
@@ -789,23 +789,23 @@ namespace Keysight.BenchVue.Common.Locator
                     i = path.IndexOf(Path.DirectorySeparatorChar, i);
                     if (i < 0)
                         i = path.Length;
-                    candidateVersion = path.Substring(0, i);
-                    var lastPathVars = candidateVersion.Split(Path.DirectorySeparatorChar);
-                    if (lastPathVars != null)
+                    candidatePath = path.Substring(0, i);
+                    var pathParts = candidatePath.Split(Path.DirectorySeparatorChar);
+                    if (pathParts != null)
                     {
                         if (foundMatch)
                         {
-                            var attributes = File.GetAttributes(candidateVersion);
+                            var attributes = File.GetAttributes(candidatePath);
                             if (attributes.HasFlag(FileAttributes.Directory))
                             {
-                                benchVueVersion = lastPathVars.Last();
+                                benchVueVersion = pathParts.Last();
                                 break;
                             }
                             foundMatch = false;
                         }
                     } 
 
-                    if(lastPathVars != null && lastPathVars.Last().ToLowerInvariant() == commonDir)
+                    if(pathParts != null && pathParts.Last().ToLowerInvariant() == commonDir)
                     {
                         foundMatch = true;
                     }
@@ -861,12 +861,12 @@ namespace Keysight.BenchVue.Common.Locator
 
                     var cachedInfo = entry.AssemblyName;
 
-                    var findMatch = true;
+                    var benchVueVersionMatches = true;
                     if (MatchBenchVueVersion && !string.IsNullOrEmpty(entry.BenchVueVersion))
                     {
-                        findMatch = BenchVueVersion == entry.BenchVueVersion;
+                        benchVueVersionMatches = BenchVueVersion == entry.BenchVueVersion;
                     }
-                    if (findMatch)
+                    if (benchVueVersionMatches)
                     {
                         // Equal to any flag being off, and MatchVersion defaults to false, so by
                         // default this branch is taken and the architecture check applies.
